@@ -1,0 +1,40 @@
+using System;
+using System.Windows.Forms;
+using Garranix.Classes;
+
+namespace Garranix.Tools
+{
+    internal static class Program
+    {
+        public static CommandLine CommandLine;
+
+        /// <summary>
+        /// Der Haupteinstiegspunkt für die Anwendung.
+        /// </summary>
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            using (RSDLog.InitLog(true))
+            {
+                // Parsed before logging so the password can be masked in the logged command line.
+                CommandLine = CmdLineToClass.ParseArguments<CommandLine>(args, new CommandLine());
+                try
+                {
+                    // When no password is given a placeholder is replaced instead, so the Replace
+                    // call never gets an empty search string, which would throw.
+                    TheLog.WriteLine("Commandline: {0}", Environment.CommandLine.Replace(string.IsNullOrEmpty(CommandLine.Password) ? "NOTDEFINED" : CommandLine.Password, "XXXXX"));
+                }
+                catch (Exception ex)
+                {
+                    // If masking fails, the command line is logged in full.
+                    TheLog.WriteLine(LogType.Warning, "{0}", ex);
+                    TheLog.WriteLine("Commandline: {0}", Environment.CommandLine);
+                }
+
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                Application.Run(new Form1());
+            }
+        }
+    }
+}
