@@ -256,7 +256,7 @@ namespace Garranix.Tools
             {
                 if (!Program.CommandLine.DotNet45Installed && !Utils.IsDotNet45Installed())
                 {
-                    Utils.StartNet45Installer();
+                    DIYInstall45();
                     var sExecutable = Application.ExecutablePath;
                     Restart(sExecutable, "/dotnet45installed");
                 }
@@ -860,6 +860,8 @@ namespace Garranix.Tools
 
         private void btnAbort_Click_1(object sender, EventArgs e)
         {
+            // Always hooked (by the designer): Abort also cancels a running download.
+            _cancel = true;
         }
 
         private void notifyIcon1_Click(object sender, EventArgs e)

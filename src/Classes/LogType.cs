@@ -1,0 +1,9 @@
+namespace Garranix.Classes
+{
+    public enum LogType
+    {
+        Info,
+        Warning,
+        Error,
+    }
+}

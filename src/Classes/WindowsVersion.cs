@@ -1,0 +1,10 @@
+namespace Garranix.Classes
+{
+    public enum WindowsVersion
+    {
+        Other,
+        Windows7,
+        WindowsServer2008R2,
+        WindowsServer2012,
+    }
+}
