@@ -69,10 +69,7 @@ namespace Garranix.Tools.Tests
         {
             using (var sandbox = new Sandbox())
             {
-                int sqlPort = sandbox.ServeSql(Database(sandbox.WebPort, "3.1.0"));
-                Sandbox.SetRegistry(Openstore, "Server", "127.0.0.1," + sqlPort);
-                Sandbox.SetRegistry(Openstore, "Version", "7.1.0");
-                sandbox.Publish("OSCUpload/Version.txt", Encoding.ASCII.GetBytes("7.2.0"));
+                int sqlPort = OpenstoreMachine(sandbox, "7.2.0");
                 sandbox.Publish("OSCUpload/OpenStoreSuiteGUpdate.exe", Sandbox.Recorder);
                 sandbox.Publish("repository.xml", Index(Suite("7.2.0.9", "suites/Unpublished.exe", Sandbox.Sha256(Sandbox.Recorder), false)));
                 sandbox.LinkInstallFolder("OpenStoreSuiteGUpdate.exe");
@@ -94,10 +91,7 @@ namespace Garranix.Tools.Tests
         {
             using (var sandbox = new Sandbox())
             {
-                int sqlPort = sandbox.ServeSql(Database(sandbox.WebPort, "3.1.0"));
-                Sandbox.SetRegistry(Openstore, "Server", "127.0.0.1," + sqlPort);
-                Sandbox.SetRegistry(Openstore, "Version", "7.1.0");
-                sandbox.Publish("OSCUpload/Version.txt", Encoding.ASCII.GetBytes("7.2.0.4"));
+                int sqlPort = OpenstoreMachine(sandbox, "7.2.0.4");
                 sandbox.Serve();
                 var repositories = Repositories(Suite("7.2.0.1", "a.exe", "H1", false), Suite("7.2.0.2", "A.EXE", "H1", false), Suite("7.2.0", "b.exe", "H2", true),
                     Suite("7.3.0", "c.exe", "H3", false));
@@ -121,7 +115,7 @@ namespace Garranix.Tools.Tests
         {
             using (var sandbox = new Sandbox())
             {
-                int sqlPort = sandbox.ServeSql(Database(sandbox.WebPort, "3.1.0"));
+                int sqlPort = sandbox.ServeSql(Database(sandbox.WebPort));
                 Sandbox.SetRegistry(Storelogix, "Server", "127.0.0.1," + sqlPort);
                 Sandbox.SetRegistry(Storelogix, "Terminal", "1");
                 Sandbox.SetRegistry(Storelogix, "Version", "3.1.0.7");
@@ -197,11 +191,21 @@ namespace Garranix.Tools.Tests
             };
         }
 
-        private static string Database(int storecenterPort, string storelogixVersion)
+        private static string Database(int storecenterPort)
         {
             return "CREATE TABLE Settings (Name TEXT, Value TEXT); CREATE TABLE Terminals (Name TEXT, IsOpen INTEGER);"
                 + "INSERT INTO Settings VALUES ('StorecenterAddress', '127.0.0.1:" + storecenterPort + "'), ('StorecenterSupportsHTTPS', '0'), ('OpenstoreVersion', '7.2.0'),"
-                + " ('StorelogixVersion', '" + storelogixVersion + "'); INSERT INTO Terminals VALUES ('Kassa 1', 1), ('Kassa 2', 0);";
+                + " ('StorelogixVersion', '3.1.0'); INSERT INTO Terminals VALUES ('Kassa 1', 1), ('Kassa 2', 0);";
+        }
+
+        /// <summary>An Openstore machine at 7.1.0 whose Storecenter is at that version; answers the SQL port.</summary>
+        private static int OpenstoreMachine(Sandbox sandbox, string storecenterVersion)
+        {
+            int sqlPort = sandbox.ServeSql(Database(sandbox.WebPort));
+            Sandbox.SetRegistry(Openstore, "Server", "127.0.0.1," + sqlPort);
+            Sandbox.SetRegistry(Openstore, "Version", "7.1.0");
+            sandbox.Publish("OSCUpload/Version.txt", Encoding.ASCII.GetBytes(storecenterVersion));
+            return sqlPort;
         }
 
         private static void Execute(int sqlPort, string sql)

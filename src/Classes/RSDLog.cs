@@ -15,7 +15,7 @@ namespace Garranix.Classes
         {
         }
 
-        public static string LogFile
+        private static string LogFile
         {
             get { return Path.Combine(Path.GetTempPath(), "AutoUpdate.log"); }
         }
