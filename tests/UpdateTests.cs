@@ -178,17 +178,8 @@ namespace Garranix.Tools.Tests
 
         private static List<RemoteSoftwareRepository> Repositories(params string[] suites)
         {
-            return new List<RemoteSoftwareRepository>
-            {
-                new RemoteSoftwareRepository
-                {
-                    SourceRoot = "http://repository/",
-                    OpenstoreSuites = suites.Select(s => System.Xml.Linq.XElement.Parse(s)).Select(s => new RemoteOpenstoreSuite
-                    {
-                        Version = (string)s.Attribute("Version"), Url = (string)s.Attribute("Url"), Hash = (string)s.Attribute("Hash"), Forced = (bool)s.Attribute("Forced"),
-                    }).ToList(),
-                },
-            };
+            var index = System.Xml.Linq.XElement.Parse(Encoding.UTF8.GetString(Index(String.Concat(suites))));
+            return new List<RemoteSoftwareRepository> { RemoteSoftwareRepository.Parse(index, "http://repository/") };
         }
 
         private static string Database(int storecenterPort)

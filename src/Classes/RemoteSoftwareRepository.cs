@@ -43,7 +43,7 @@ namespace Garranix.Classes
             return repositories;
         }
 
-        private static RemoteSoftwareRepository Parse(XElement index, string sourceRoot)
+        internal static RemoteSoftwareRepository Parse(XElement index, string sourceRoot)
         {
             XElement autoUpdate = index.Element("AutoUpdate");
             return new RemoteSoftwareRepository
