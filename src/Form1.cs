@@ -524,18 +524,20 @@ namespace Garranix.Tools
             {
                 if (String.IsNullOrEmpty(_username))
                 {
-                    var enterUserPasswordDialog = new EnterUserPasswordDialog(userName, password, domain);
-                    DialogResult dr = enterUserPasswordDialog.ShowDialog();
-                    if (dr == DialogResult.Cancel)
+                    using (var enterUserPasswordDialog = new EnterUserPasswordDialog(userName, password, domain))
                     {
-                        TheLog.WriteLine(LogType.Warning, "Password dialog cancelled, aborting...");
-                        TheLog.WriteLine();
-                        return false;
-                    }
+                        DialogResult dr = enterUserPasswordDialog.ShowDialog();
+                        if (dr == DialogResult.Cancel)
+                        {
+                            TheLog.WriteLine(LogType.Warning, "Password dialog cancelled, aborting...");
+                            TheLog.WriteLine();
+                            return false;
+                        }
 
-                    userName = enterUserPasswordDialog.UserName;
-                    password = enterUserPasswordDialog.Password;
-                    domain = enterUserPasswordDialog.Domain;
+                        userName = enterUserPasswordDialog.UserName;
+                        password = enterUserPasswordDialog.Password;
+                        domain = enterUserPasswordDialog.Domain;
+                    }
                 }
                 else
                 {
@@ -630,8 +632,8 @@ namespace Garranix.Tools
 
             var startInfo = new ProcessStartInfo(sExecutableFullPath,
                                                  string.Format(
-                                                     "/autorun /username=\"{0}\" /password=\"{1}\" /domain=\"{2}\" {3} {4} {5} {6}",
-                                                     _username, _password, _domain,
+                                                     "/autorun /username=\"{0}\" /domain=\"{1}\" {2} {3} {4} {5}",
+                                                     _username, _domain,
                                                      Program.CommandLine.Beta ? "/beta" : "",
                                                      Program.CommandLine.SkipStoreClosedCheck
                                                          ? "/skipstoreclosedcheck"
@@ -644,6 +646,7 @@ namespace Garranix.Tools
                     UseShellExecute = false,
                     WorkingDirectory = Path.GetDirectoryName(sExecutableFullPath) ?? @"c:\"
                 };
+            startInfo.EnvironmentVariables[Program.PasswordVariable] = _password;
             Process.Start(startInfo);
             Environment.Exit(0);
         }

@@ -9,6 +9,12 @@ namespace Garranix.Tools
         public static CommandLine CommandLine;
 
         /// <summary>
+        /// The environment variable in which a restart hands the password on, so that it is not on
+        /// a command line that other processes can read.
+        /// </summary>
+        public const string PasswordVariable = "AutoUpdatePassword";
+
+        /// <summary>
         /// Der Haupteinstiegspunkt für die Anwendung.
         /// </summary>
         [STAThread]
@@ -18,6 +24,7 @@ namespace Garranix.Tools
             {
                 // Parsed before logging so the password can be masked in the logged command line.
                 CommandLine = CmdLineToClass.ParseArguments<CommandLine>(args, new CommandLine());
+                CommandLine.Password = CommandLine.Password ?? Environment.GetEnvironmentVariable(PasswordVariable);
                 try
                 {
                     // When no password is given a placeholder is replaced instead, so the Replace

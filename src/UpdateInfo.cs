@@ -280,7 +280,7 @@ namespace Garranix.Tools
             TheLog.WriteLine("Adding storecenter server as possible upgrade target: {0} with version {1}", fullurl, remoteOsVersion);
             // The Storecenter entry is always added first, so repository suites with the same URL
             // are skipped unless forced.
-            ui.Updates.Add(new UpdateEntry(fullurl, "Openstore Suite G Update", remoteOsVersion, hashes, false));
+            ui.Updates.Add(new UpdateEntry(fullurl, "Openstore Suite " + remoteOsVersion.GetVersionLetter() + " Update", remoteOsVersion, hashes, false));
 
             // Suite update is only available if remote softwareRepositories is not null
             if (softwareRepositories == null)

@@ -24,7 +24,10 @@ namespace Garranix.Tools.Tests
                 Assert.True(sandbox.WaitForLog("sNotification1=" + Strings.NoInternetAccess));
                 sandbox.Publish("repository.xml", Index(""));
                 sandbox.Serve();
-                sandbox.Start("/noinstall", "/autorun", Sandbox.User, Sandbox.Password, "/domain=.");
+                // The password as a restart hands it on, in the environment.
+                Environment.SetEnvironmentVariable(Program.PasswordVariable, "Welkom01");
+                sandbox.Start("/noinstall", "/autorun", Sandbox.User, "/domain=.");
+                Environment.SetEnvironmentVariable(Program.PasswordVariable, null);
                 Assert.True(sandbox.WaitForLog("sNotification1=" + Strings.NoUpdateRequired));
             }
         }
@@ -41,7 +44,7 @@ namespace Garranix.Tools.Tests
                 Assert.True(sandbox.Start("/noinstall", "/autorun", Sandbox.User, Sandbox.Password, "/domain=.").WaitForExit(30000));
                 Assert.Equal(running, File.ReadAllBytes(Path.Combine(sandbox.Folder, "AutoUpdate.exe.old.exe")));
                 Assert.Equal(Sandbox.Recorder, File.ReadAllBytes(Path.Combine(sandbox.Folder, "AutoUpdate.exe")));
-                Assert.Contains("/autorun /username=autoupdatetest /password=Welkom01 /domain=.", sandbox.Started);
+                Assert.Contains("/autorun /username=autoupdatetest /domain=. | Welkom01", sandbox.Started);
             }
         }
 
