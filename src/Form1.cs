@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Security;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -51,7 +50,7 @@ namespace Garranix.Tools
             InitializeComponent();
 
 
-            ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(ServicePointManager.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(Utils.ValidateRemoteCertificate));    
+            ServicePointManager.ServerCertificateValidationCallback += Utils.ValidateRemoteCertificate;
 
             _allowVisible = !Program.CommandLine.StartMinimized;
             _allowClose = false;
@@ -257,8 +256,7 @@ namespace Garranix.Tools
                 if (!Program.CommandLine.DotNet45Installed && !Utils.IsDotNet45Installed())
                 {
                     DIYInstall45();
-                    var sExecutable = Application.ExecutablePath;
-                    Restart(sExecutable, "/dotnet45installed");
+                    Restart(Application.ExecutablePath, "/dotnet45installed");
                 }
 
                 // Get the information from the update database        
@@ -438,10 +436,9 @@ namespace Garranix.Tools
                 lblDescription.Text = Strings.ToolDescription;
                 btnStart.Enabled = true;
                 btnStart.Text = sSkipText;
-                var sa = skipAction;
                 _startClick = (o, e) =>
                 {
-                    if (sa != null) sa();
+                    if (skipAction != null) skipAction();
                     _startClick = null;
                     btnStart.Enabled = false;
                 };

@@ -62,8 +62,7 @@ namespace Garranix.Tools
                                 return null;
                             }
 
-                            var updateInfo = GetUpdateInfoFromOpenstoreDatabase(sqlConnection, remoteSoftwareRepositories);
-                            return updateInfo;
+                            return GetUpdateInfoFromOpenstoreDatabase(sqlConnection, remoteSoftwareRepositories);
                         }
                     }
                 }
