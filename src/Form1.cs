@@ -424,25 +424,23 @@ namespace Garranix.Tools
         /// <param name="skipAction">the action when the button is pressed</param>
         private void UiShowBigNotificationWithSkip(string sNotification1, string sNotification2, string sSkipText, Action skipAction)
         {
+            if (InvokeRequired)
             {
-                if (InvokeRequired)
-                {
-                    Invoke(new ThreadStart(() => UiShowBigNotificationWithSkip(sNotification1, sNotification2, sSkipText, skipAction)));
-                    return;
-                }
-
-                TheLog.WriteLine("UiShowBigNotificationWithSkip sNotification1={0} sNotification2={1} sSkipText={2} skipAction={3}",
-                    sNotification1, sNotification2, sSkipText, skipAction);
-                lblDescription.Text = Strings.ToolDescription;
-                btnStart.Enabled = true;
-                btnStart.Text = sSkipText;
-                _startClick = (o, e) =>
-                {
-                    if (skipAction != null) skipAction();
-                    _startClick = null;
-                    btnStart.Enabled = false;
-                };
+                Invoke(new ThreadStart(() => UiShowBigNotificationWithSkip(sNotification1, sNotification2, sSkipText, skipAction)));
+                return;
             }
+
+            TheLog.WriteLine("UiShowBigNotificationWithSkip sNotification1={0} sNotification2={1} sSkipText={2} skipAction={3}",
+                sNotification1, sNotification2, sSkipText, skipAction);
+            lblDescription.Text = Strings.ToolDescription;
+            btnStart.Enabled = true;
+            btnStart.Text = sSkipText;
+            _startClick = (o, e) =>
+            {
+                if (skipAction != null) skipAction();
+                _startClick = null;
+                btnStart.Enabled = false;
+            };
             btnMinimize.Visible = true;
             btnMinimize.Text = Strings.Minimize;
             btnAbort.Enabled = true;
@@ -779,34 +777,32 @@ namespace Garranix.Tools
             // If openstore or storelogix
             if (_osUpdateInfo != null)
             {
+                TheLog.WriteLine("Waiting for Terminal Close");
+                using (var sqlConnection = SQLUtils.ConnectToSQLServer(_osUpdateInfo.Tag.ToString()))
                 {
-                    TheLog.WriteLine("Waiting for Terminal Close");
-                    using (var sqlConnection = SQLUtils.ConnectToSQLServer(_osUpdateInfo.Tag.ToString()))
+                    List<string> openTerminals = Utils.GetOpenTerminals(sqlConnection);
+                    bool force = false;
+                    while (openTerminals.Count > 0 && !Program.CommandLine.SkipStoreClosedCheck)
                     {
-                        List<string> openTerminals = Utils.GetOpenTerminals(sqlConnection);
-                        bool force = false;
-                        while (openTerminals.Count > 0 && !Program.CommandLine.SkipStoreClosedCheck)
+                        Action skip = delegate { force = true; };
+                        UiShowBigNotificationWithSkip(Strings.NotAllTerminalsClosed,
+                                                      string.Join(", ", openTerminals),
+                                                      Strings.StartImmediately,
+                                                      skip);
+
+                        for (int i = 0; i < 300*1000; i += 1000)
                         {
-                            Action skip = delegate { force = true; };
-                            UiShowBigNotificationWithSkip(Strings.NotAllTerminalsClosed,
-                                                          string.Join(", ", openTerminals),
-                                                          Strings.StartImmediately,
-                                                          skip);
-
-                            for (int i = 0; i < 300*1000; i += 1000)
-                            {
-                                Application.DoEvents();
-                                Thread.Sleep(1000);
-                                if (force) break;
-                            }
-                            if (force)
-                            {
-                                TheLog.WriteLine(LogType.Warning, "Terminal Close wait skipped");
-                                break;
-                            }
-
-                            openTerminals = Utils.GetOpenTerminals(sqlConnection);
+                            Application.DoEvents();
+                            Thread.Sleep(1000);
+                            if (force) break;
                         }
+                        if (force)
+                        {
+                            TheLog.WriteLine(LogType.Warning, "Terminal Close wait skipped");
+                            break;
+                        }
+
+                        openTerminals = Utils.GetOpenTerminals(sqlConnection);
                     }
                 }
             }
