@@ -169,7 +169,7 @@ namespace Garranix.Tools
             string commonProgramsFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms);
             string myProgramsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
 
-            string ackOldStartMenuShortcut = System.IO.Path.Combine(commonProgramsFolder, @"LORROLIO\Auto Update.lnk");
+            string startMenuShortcut = System.IO.Path.Combine(commonProgramsFolder, @"LORROLIO\Auto Update.lnk");
             string oldStartMenuShortcut = System.IO.Path.Combine(myProgramsFolder, @"LORROLIO\Auto Update.lnk");
             Utils.Delete(oldStartMenuShortcut);
 
@@ -201,10 +201,10 @@ namespace Garranix.Tools
                     File.Copy(Application.ExecutablePath, installedExecutable, true);
                 }
                 FileUnblocker.Unblock(installedExecutable);
-                Utils.CreateShortcut2(ackOldStartMenuShortcut, installedExecutable);
+                Utils.CreateShortcut(startMenuShortcut, installedExecutable);
                 return installedExecutable;
             }
-            Utils.CreateShortcut2(ackOldStartMenuShortcut, installedExecutable);
+            Utils.CreateShortcut(startMenuShortcut, installedExecutable);
             return null;
         }
 

@@ -264,16 +264,16 @@ namespace Garranix.Tools
             var fullurl = String.Format("{0}://{1}/OSCUpload/OpenStoreSuite{2}Update.exe",
                 schemeSc, scIp, remoteOsVersion.GetVersionLetter());
 
-            // Get local information to compare
-            var localSuites = GetOpenstoreSuitesWithVersion(softwareRepositories, remoteOsVersion).ToList();
+            // Get the repositories' suites of that version to compare
+            var matchingSuites = GetOpenstoreSuitesWithVersion(softwareRepositories, remoteOsVersion).ToList();
 
             // Several repositories may carry the same build, so duplicate hashes are removed
             // before they are attached to the Storecenter entry.
-            var hashes = localSuites.Select(repo => repo.Hash).Distinct().ToList();
-            TheLog.WriteLine("Found {0} unique hashes in {1} suites", hashes.Count, localSuites.Count);
-            foreach (RemoteOpenstoreSuite localSuite in localSuites)
+            var hashes = matchingSuites.Select(suite => suite.Hash).Distinct().ToList();
+            TheLog.WriteLine("Found {0} unique hashes in {1} suites", hashes.Count, matchingSuites.Count);
+            foreach (RemoteOpenstoreSuite matchingSuite in matchingSuites)
             {
-                TheLog.WriteLine("{0}, {1}, {2}, {3}, {4}, {5}", localSuite.Name, localSuite.Version, localSuite.Hash, localSuite.Url, localSuite.Description, localSuite.Forced);
+                TheLog.WriteLine("{0}, {1}, {2}, {3}, {4}, {5}", matchingSuite.Name, matchingSuite.Version, matchingSuite.Hash, matchingSuite.Url, matchingSuite.Description, matchingSuite.Forced);
             }
 
             TheLog.WriteLine("Adding storecenter server as possible upgrade target: {0} with version {1}", fullurl, remoteOsVersion);

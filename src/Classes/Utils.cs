@@ -74,7 +74,7 @@ namespace Garranix.Classes
         /// <summary>
         /// Writes a Shell Link (.lnk) file that points at the target, making its folder.
         /// </summary>
-        public static void CreateShortcut2(string shortcutFile, string target)
+        public static void CreateShortcut(string shortcutFile, string target)
         {
             string fullTarget = Path.GetFullPath(target);
             string workingFolder = Path.GetDirectoryName(fullTarget) ?? "";
