@@ -1,9 +1,9 @@
 /*
  * Stand-in for the Windows sign-in under Mono: not Windows' advapi32, but a small library that
  * Mono loads in its place (built as libadvapi32.so, and as libkernel32.so for CloseHandle, by
- * dotnet build through src/AutoUpdate.csproj; found in the current folder or on LD_LIBRARY_PATH). LogonUser checks the
- * user name and password against this machine's own accounts (shadow file, crypt); the domain
- * is not checked. Reading the shadow file needs root.
+ * dotnet build through src/AutoUpdate.csproj; found in the current folder or on
+ * LD_LIBRARY_PATH). LogonUser checks the user name and password against this machine's own
+ * accounts (shadow file, crypt); the domain is not checked. Reading the shadow file needs root.
  */
 #include <crypt.h>
 #include <shadow.h>
